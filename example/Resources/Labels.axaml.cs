@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Example.Resources;
+
+public sealed partial class Labels : ResourceDictionary
+{
+    public Labels() => AvaloniaXamlLoader.Load(this);
+}
