@@ -57,7 +57,7 @@ public sealed class ModuleGeneratorTests
     }
 
     [Fact]
-    public void DependenciesAreAddedBeforeTheModule()
+    public void DependsOnAddsEachModuleOnce()
     {
         var run = Run("""
             public partial class Core : IIxvidorModule;
