@@ -20,6 +20,7 @@ internal static class LocalizationGeneration
     private const string AttributeName = "Ixvidor.Avalonia.LocalizationResourceAttribute";
     internal static readonly DiagnosticDescriptor InvalidResource = Rule("ZEEKLOC002", "Invalid localization resource");
     internal static readonly DiagnosticDescriptor InvalidKeys = Rule("ZEEKLOC003", "Conflicting localization keys");
+    private static readonly HashSet<string> Cultures = new(CultureInfo.GetCultures(CultureTypes.AllCultures).Select(static culture => culture.Name), StringComparer.OrdinalIgnoreCase);
 
     private static DiagnosticDescriptor Rule(string id, string title) => new(id, title, "{0}", "Ixvidor.Localization", DiagnosticSeverity.Error, true);
 
@@ -80,6 +81,8 @@ internal static class LocalizationGeneration
         foreach (var file in files.Where(item => item.Path.StartsWith(stem + ".", StringComparison.Ordinal) && item.Path.EndsWith(extension, StringComparison.Ordinal) && item.Path != path))
         {
             var tag = file.Path[(stem.Length + 1)..^extension.Length];
+            if (!Cultures.Contains(tag))
+                continue;
             var culture = CultureInfo.GetCultureInfo(tag);
             if (culture.Name.Length == 0 || variantFiles.ContainsKey(culture.Name))
                 throw new FormatException($"Localization group '{path}' repeats culture '{tag}'.");

@@ -27,6 +27,7 @@ public sealed class LocalizationTests
             ("Resources/Strings.de.resx", Resx("Title", "Beispiel")),
             ("Resources/Messages.json", """{ "welcome": "Welcome" }"""),
             ("Resources/Messages.de.json", """{ "welcome": "Willkommen", "save-file": "Datei speichern" }"""),
+            ("Resources/Messages.Errors.json", """{ "failed": "Failed" }"""),
             ("Resources/Labels.axaml", Axaml("App.Labels", "Save", "Save")),
             ("Resources/Labels.de.axaml", Axaml("App.LabelsDe", "Save", "Speichern")));
 
@@ -37,6 +38,7 @@ public sealed class LocalizationTests
         Assert.Contains("public const string @Save = \"Save\";", run.Generated);
         Assert.Contains("resources.AddResx(new global::System.Resources.ResourceManager(\"Sample.Resources.Strings\", typeof(global::App.Shell).Assembly));", run.Generated);
         Assert.Contains("resources.AddJsonResource(\"Sample.Resources.Messages.json\")\n                .AddCulture(\"de\", \"Sample.Resources.Messages.de.json\");", run.Generated);
+        Assert.DoesNotContain("Errors", run.Generated);
         Assert.Contains("resources.AddDictionary<global::App.Labels>()\n                .AddCulture<global::App.LabelsDe>(\"de\");", run.Generated);
     }
 
