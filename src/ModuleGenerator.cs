@@ -298,7 +298,7 @@ public sealed class ModuleGenerator : IIncrementalGenerator
             if (view.Name is not null)
             {
                 builder.Append(", name: ")
-                    .Append(Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatLiteral(view.Name, true));
+                    .Append(SymbolDisplay.FormatLiteral(view.Name, true));
             }
 
             if (view.Retention is not null)
