@@ -24,7 +24,7 @@ internal static class LocalizationGeneration
     private static DiagnosticDescriptor Rule(string id, string title) => new(id, title, "{0}", "Ixvidor.Localization", DiagnosticSeverity.Error, true);
 
     /// <summary>生成每个模块的 C# 常量与注册代码</summary>
-    public static void Generate(SourceProductionContext output, ModuleOutput[] modules, ImmutableArray<ResourceFile> files, Compilation compilation, string rootNamespace)
+    public static void Generate(SourceProductionContext output, ModuleOutput[] modules, ImmutableArray<ResourceFile> files, Compilation compilation, string? rootNamespace)
     {
         if (modules.Length == 0)
             return;
@@ -117,7 +117,7 @@ internal static class LocalizationGeneration
             variant.DictionaryType = type;
         }
     }
-    private static void AddKeys(SourceProductionContext output, Dictionary<string, KeyClass> classes, INamespaceSymbol scope, ResourceGroup group, Location location)
+    private static void AddKeys(SourceProductionContext output, Dictionary<string, KeyClass> classes, INamespaceSymbol scope, ResourceGroup group, Location? location)
     {
         var fullName = scope.IsGlobalNamespace ? group.KeysClass : $"{scope.ToDisplayString()}.{group.KeysClass}";
         if (!classes.TryGetValue(fullName, out var keyClass))
