@@ -175,16 +175,16 @@ internal static class LocalizationGeneration
                     code.Append("            resources.AddJsonResource(").Append(Literal(group.ResourceName)).Append(')');
                 else
                     code.Append("            resources.AddDictionary<").Append(ModuleGenerator.TypeName(baseline.DictionaryType!)).Append(">()");
-                foreach (var culture in group.Variants.Where(static item => item.Culture.Length > 0))
+                foreach (var variant in group.Variants.Where(static item => item.Culture.Length > 0))
                     if (group.Extension == ".json")
                     {
                         var root = group.Base.Path.Length - ".json".Length;
-                        var suffix = culture.File.Path[root..];
+                        var suffix = variant.File.Path[root..];
                         var resource = group.ResourceName[..^".json".Length] + suffix;
-                        code.Append("\n                .AddCulture(").Append(Literal(culture.Culture)).Append(", ").Append(Literal(resource)).Append(')');
+                        code.Append("\n                .AddCulture(").Append(Literal(variant.Culture)).Append(", ").Append(Literal(resource)).Append(')');
                     }
                     else
-                        code.Append("\n                .AddCulture<").Append(ModuleGenerator.TypeName(culture.DictionaryType!)).Append(">(").Append(Literal(culture.Culture)).Append(')');
+                        code.Append("\n                .AddCulture<").Append(ModuleGenerator.TypeName(variant.DictionaryType!)).Append(">(").Append(Literal(variant.Culture)).Append(')');
                 code.Append(";\n");
             }
         }
